@@ -58,6 +58,8 @@ public class CowPlugin : BaseUnityPlugin
     internal static readonly List<AudioClip> AltSounds = new List<AudioClip>();
 
     private Harmony _harmony;
+    private bool _menuOpen;
+    private string _menuMessage = "";
 
     private void Awake()
     {
@@ -148,6 +150,8 @@ public class CowPlugin : BaseUnityPlugin
         try
         {
             // Exceptions go to the plugin log, and the director is called again next frame.
+            // F6 shows and hides the debug menu.
+            if (Input.GetKeyDown(KeyCode.F6)) _menuOpen = !_menuOpen;
             CowDirector.Update();
         }
         catch (Exception e)
@@ -173,6 +177,19 @@ public class CowPlugin : BaseUnityPlugin
             // Full-width strip, 90 px tall, starting 12% down the screen.
             GUI.Label(new Rect(0f, Screen.height * 0.12f, Screen.width, 90f), "THE COWS HAVE COME", style);
         }
+
+        // The debug menu: each button shows and logs the message its action returns.
+        if (!_menuOpen) return;
+        if (GUI.Button(new Rect(20f, 20f, 200f, 30f), "Spawn cow")) ShowMenuMessage(CowDirector.DebugSpawn());
+        if (GUI.Button(new Rect(20f, 55f, 200f, 30f), "Hurt nearest cow")) ShowMenuMessage(CowDirector.DebugHurt(50));
+        if (GUI.Button(new Rect(20f, 90f, 200f, 30f), "Start rampage")) ShowMenuMessage(CowDirector.DebugRampage());
+        GUI.Label(new Rect(20f, 125f, 500f, 30f), _menuMessage);
+    }
+
+    private void ShowMenuMessage(string message)
+    {
+        _menuMessage = message;
+        Log.LogInfo(message);
     }
 
     private IEnumerator LoadMoo(string file, List<AudioClip> into)
