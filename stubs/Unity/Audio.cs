@@ -34,7 +34,7 @@ namespace UnityEngine
         {
             isPlaying = true;
             Debug.Log(FormattableString.Invariant(
-                $"[Audio] {name} plays {clip?.name} at {transform.position}, volume {volume:0.00}, pitch {pitch:0.00}, range {maxDistance:0.0} m"));
+                $"[Audio] {clip?.name} plays at {transform.position}, volume {volume:0.00}, pitch {pitch:0.00}, range {maxDistance:0.0} m ({name})"));
         }
 
         public void Stop() => isPlaying = false;
