@@ -101,5 +101,6 @@ public class PluginTests
 
         File.WriteAllLines(path, new[] { "v 0 0 0", "v 1 0 0", "v 0 0 1", "vn 1 0 0", "f 1//1 2//1 3//1" });
         Assert.All(ObjLoader.Load(path).normals, n => Assert.Equal(-1f, n.x));
+        File.Delete(path);
     }
 }

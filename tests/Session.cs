@@ -18,7 +18,8 @@ internal sealed class Session
 
     public Session(params string[] configLines)
     {
-        Paths.ConfigPath = Directory.CreateTempSubdirectory().FullName;
+        Paths.ConfigPath = Path.Combine(AppContext.BaseDirectory, "test-config");
+        Directory.CreateDirectory(Paths.ConfigPath);
         File.WriteAllLines(ConfigFile, configLines);
         // A new game process starts without the clips and without the other mod.
         CowPlugin.Moos.Clear();
