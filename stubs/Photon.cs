@@ -18,13 +18,12 @@ namespace ExitGames.Client.Photon
     public class EventData
     {
         public byte Code;
-        public object CustomData;
     }
 }
 
 namespace Photon.Realtime
 {
-    public enum ReceiverGroup { Others, All, MasterClient }
+    public enum ReceiverGroup { Others, All }
 
     public class RaiseEventOptions
     {
@@ -42,7 +41,7 @@ namespace Photon.Realtime
 
 namespace Photon.Pun
 {
-    public enum RpcTarget { All, Others, MasterClient }
+    public enum RpcTarget { All, Others }
 
     [AttributeUsage(AttributeTargets.Method)]
     public class PunRPC : Attribute { }
@@ -75,10 +74,9 @@ namespace Photon.Pun
         /// what goes to the others.</summary>
         public void RPC(string methodName, RpcTarget target, params object[] parameters)
         {
-            bool toSelf = target == RpcTarget.All || target == RpcTarget.MasterClient && (!PhotonNetwork.InRoom || PhotonNetwork.IsMasterClient);
-            if (PhotonNetwork.InRoom && !(target == RpcTarget.MasterClient && PhotonNetwork.IsMasterClient))
+            if (PhotonNetwork.InRoom)
                 Debug.Log(FormattableString.Invariant($"[Photon] RPC {methodName}({string.Join(", ", parameters.Select(p => FormattableString.Invariant($"{p:0.##}")))}) from view {ViewID} to {target}"));
-            if (!toSelf) return;
+            if (target == RpcTarget.Others) return;
             foreach (MonoBehaviour b in GetComponents<MonoBehaviour>())
             {
                 MethodInfo m = b.GetType().GetMethod(methodName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);

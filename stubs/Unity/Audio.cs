@@ -12,13 +12,13 @@ namespace UnityEngine.Audio
 
 namespace UnityEngine
 {
-    public enum AudioType { UNKNOWN = 0, OGGVORBIS = 14, WAV = 20 }
-    public enum AudioRolloffMode { Logarithmic, Linear, Custom }
+    public enum AudioType { UNKNOWN = 0, OGGVORBIS = 14 }
+    public enum AudioRolloffMode { Logarithmic }
 
     public class AudioClip : Object
     {
         public float length;
-        public int frequency, channels, samples;
+        public int frequency, channels;
         public bool LoadAudioData() => true;
     }
 
@@ -66,8 +66,7 @@ namespace UnityEngine.Networking
                         name = System.IO.Path.GetFileNameWithoutExtension(path),
                         length = (float)reader.TotalTime.TotalSeconds,
                         frequency = reader.SampleRate,
-                        channels = reader.Channels,
-                        samples = (int)reader.TotalSamples
+                        channels = reader.Channels
                     };
                 result = Result.Success;
             }

@@ -3,9 +3,9 @@
 // clicked when the host clicked its text (Engine.Click).
 namespace UnityEngine
 {
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
-    public enum KeyCode { None = 0, F1 = 282, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12 }
+    public enum TextAnchor { UpperLeft, MiddleCenter = 4 }
+    public enum FontStyle { Normal, Bold }
+    public enum KeyCode { None = 0, F6 = 287 }
 
     public class GUIStyleState { public Color textColor; }
 
