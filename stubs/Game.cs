@@ -99,7 +99,7 @@ public class EnemyDirector : MonoBehaviour
         if (Time.time < _spawnAt) return;
         (_level, _spawnAt) = (level, 0f);
         List<LevelPoint> points = level.LevelPathPoints.Where(p => !p.Truck && p.transform.position.magnitude >= 20f).ToList();
-        foreach (EnemySetup setup in enemiesDifficulty1.ToList())
+        foreach (EnemySetup setup in enemiesDifficulty1)
             level.EnemySpawn(setup, points[Random.Range(0, points.Count)].transform.position);
     }
 }
@@ -281,7 +281,7 @@ public class Sound
 public static class Game
 {
     public const string AnimalPath = "Enemies/Enemy - Animal";
-    public static int Level { get; private set; }
+    private static int _level;
 
     /// <summary>Starts the game: its managers, the vanilla Animal, one local player and the first level.</summary>
     public static void Start()
@@ -296,7 +296,7 @@ public static class Game
         setup.spawnObjects.Add(new PrefabRef { ResourcePath = AnimalPath });
         Kept("Enemy Director").AddComponent<EnemyDirector>().enemiesDifficulty1.Add(setup);
 
-        Level = 0;
+        _level = 0;
         SetPlayers(1);
         NextLevel();
     }
@@ -322,7 +322,7 @@ public static class Game
             player.transform.position = new Vector3(2f * i++, 0f, 0f);
             (player.playerHealth.health, player.isDisabled) = (100, false);
         }
-        Debug.Log($"[Game] level {++Level} starts");
+        Debug.Log($"[Game] level {++_level} starts");
     }
 
     /// <summary>This client and count - 1 others; more than one player hosts a room.</summary>
