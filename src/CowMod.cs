@@ -20,7 +20,7 @@ namespace CowMod
 
         private static bool Find()
         {
-            if (_active != null) return true;
+            if (_active != null) return _mult != null;
             // Scanning every assembly is costly, so a failed lookup is retried at most every 2 s.
             // Unscaled time keeps this working when the time scale changes.
             if (Time.unscaledTime < _nextSearch) return false;
@@ -109,6 +109,7 @@ namespace CowMod
             All.Remove(this);
             if (_animal != null) Animals.Remove(_animal);
             if (health != null) Healths.Remove(health);
+            if (_material != null) Destroy(_material);
         }
 
         private void Update()

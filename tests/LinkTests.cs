@@ -1,6 +1,7 @@
 // Jobs 9 to 11: sounds, the link with the other mod, multiplayer; and the rules they rest on.
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text.RegularExpressions;
 using CowMod;
 using Photon.Pun;
@@ -77,6 +78,17 @@ public class LinkTests
         s.Run("chaos 3", "key F6", "click Start rampage", "wait 0.5");
         Assert.Contains("RAMPAGE: 9/9", s.All);
         Assert.All(Enemies("Cow"), c => Assert.Equal(12f, Agent(c).speed));
+
+        // Found without a Multiplier field, the other mod counts as absent and the chase goes on.
+        FieldInfo multiplier = typeof(ChaosLink).GetField("_mult", BindingFlags.NonPublic | BindingFlags.Static);
+        object found = multiplier.GetValue(null);
+        multiplier.SetValue(null, null);
+        try
+        {
+            Assert.DoesNotContain("Exception", s.Run("wait 0.5"));
+            Assert.All(Enemies("Cow"), c => Assert.Equal(6f, Agent(c).speed));
+        }
+        finally { multiplier.SetValue(null, found); }
     }
 
     [Fact]
