@@ -1,14 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
-using ExitGames.Client.Photon;
 using HarmonyLib;
 using Photon.Pun;
 using UnityEngine;
 using UnityEngine.AI;
-using UnityEngine.Networking;
-using UnityEngine.Rendering;
-using Logger = BepInEx.Logging.Logger;
 using Random = UnityEngine.Random;
 
 namespace CowMod

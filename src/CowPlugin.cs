@@ -7,11 +7,8 @@ using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using HarmonyLib;
-using Photon.Pun;
 using UnityEngine;
 using UnityEngine.Networking;
-using Photon.Realtime;
-using System.Linq;
 
 namespace CowMod;
 
