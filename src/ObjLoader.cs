@@ -20,15 +20,15 @@ internal static class ObjLoader
 
     internal static Mesh Load(string path)
     {
-        List<Vector3> src = new List<Vector3>();
-        List<Vector2> srcUv = new List<Vector2>();
-        List<Vector3> srcN = new List<Vector3>();
+        List<Vector3> positions = new List<Vector3>();
+        List<Vector2> texCoords = new List<Vector2>();
+        List<Vector3> normalsIn = new List<Vector3>();
         List<Vector3> verts = new List<Vector3>();
         List<Vector2> uvs = new List<Vector2>();
         List<Vector3> norms = new List<Vector3>();
         List<int> tris = new List<int>();
         Dictionary<long, int> map = new Dictionary<long, int>();
-        bool hasN = true;
+        bool hasNormals = true;
 
         foreach (string raw in File.ReadLines(path))
         {
@@ -40,17 +40,17 @@ internal static class ObjLoader
                 string[] p = line.Split(new[] { ' ' }, System.StringSplitOptions.RemoveEmptyEntries);
                 // Negating X mirrors right-handed OBJ space into Unity's left-handed space.
                 // Normals get the same flip below.
-                src.Add(new Vector3(-F(p[1]), F(p[2]), F(p[3])));
+                positions.Add(new Vector3(-ParseFloat(p[1]), ParseFloat(p[2]), ParseFloat(p[3])));
             }
             else if (line.StartsWith("vt "))
             {
                 string[] p = line.Split(new[] { ' ' }, System.StringSplitOptions.RemoveEmptyEntries);
-                srcUv.Add(new Vector2(F(p[1]), F(p[2])));
+                texCoords.Add(new Vector2(ParseFloat(p[1]), ParseFloat(p[2])));
             }
             else if (line.StartsWith("vn "))
             {
                 string[] p = line.Split(new[] { ' ' }, System.StringSplitOptions.RemoveEmptyEntries);
-                srcN.Add(new Vector3(-F(p[1]), F(p[2]), F(p[3])));
+                normalsIn.Add(new Vector3(-ParseFloat(p[1]), ParseFloat(p[2]), ParseFloat(p[3])));
             }
             else if (line.StartsWith("f "))
             {
@@ -59,7 +59,7 @@ internal static class ObjLoader
                 // Faces with fewer than three corners are ignored.
                 if (n < 3) continue;
                 int[] ids = new int[n];
-                for (int i = 0; i < n; i++) ids[i] = Vertex(p[i + 1], src, srcUv, srcN, verts, uvs, norms, map, ref hasN);
+                for (int i = 0; i < n; i++) ids[i] = Vertex(p[i + 1], positions, texCoords, normalsIn, verts, uvs, norms, map, ref hasNormals);
                 for (int i = 1; i < n - 1; i++)   // fan out the polygon, flipping it into Unity's winding
                 {
                     // Mirroring X reverses winding, so each triangle is emitted as 0, i+1, i.
@@ -87,9 +87,9 @@ internal static class ObjLoader
         mesh.SetVertices(verts);
         mesh.SetUVs(0, uvs);
         mesh.SetTriangles(tris, 0);
-        // A single corner without a normal makes hasN false. All normals are then recomputed,
+        // A single corner without a normal makes hasNormals false. All normals are then recomputed,
         // discarding the up placeholders.
-        if (hasN) mesh.SetNormals(norms);
+        if (hasNormals) mesh.SetNormals(norms);
         else mesh.RecalculateNormals();
         mesh.RecalculateBounds();
         LastBounds = mesh.bounds;
@@ -128,9 +128,9 @@ internal static class ObjLoader
         return i > 0 ? i - 1 : count + i;
     }
 
-    private static float F(string text)
+    private static float ParseFloat(string text)
     {
         // Invariant culture keeps '.' as the decimal separator whatever the system locale.
-        return float.Parse(text, System.Globalization.NumberStyles.Float, CultureInfo.InvariantCulture);
+        return float.Parse(text, NumberStyles.Float, CultureInfo.InvariantCulture);
     }
 }
