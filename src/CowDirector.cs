@@ -76,8 +76,7 @@ internal static class CowDirector
         if (!CowPlugin.InEnemyPool.Value) return;
         EnemyDirector dir = EnemyDirector.instance;
         if (dir == null) return;
-        var lists = new List<EnemySetup>[] { dir.enemiesDifficulty1, dir.enemiesDifficulty2, dir.enemiesDifficulty3 };
-        foreach (var list in lists)
+        foreach (var list in new[] { dir.enemiesDifficulty1, dir.enemiesDifficulty2, dir.enemiesDifficulty3 })
         {
             if (list == null) continue;
             // The cow only joins difficulty lists that already hold the vanilla base enemy. The
