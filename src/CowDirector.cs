@@ -169,12 +169,12 @@ internal static class CowDirector
     private static int SpawnCows(int count, float minDist, float maxDist)
     {
         if (count <= 0 || LevelGenerator.Instance == null || !CowEnemy.Clone.Ready) return 0;
-        List<PlayerAvatar> alive = SemiFunc.PlayerGetAll();
+        List<PlayerAvatar> players = SemiFunc.PlayerGetAll();
         int done = 0;
         for (int i = 0; i < count; i++)
         {
             // A failed pick skips that cow. It is not retried.
-            if (!TryPickSpawn(alive, minDist, maxDist, out Vector3 pos)) continue;
+            if (!TryPickSpawn(players, minDist, maxDist, out Vector3 pos)) continue;
             LevelGenerator.Instance.EnemySpawn(CowEnemy.Clone.Setup, pos);
             done++;
         }
