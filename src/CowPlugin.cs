@@ -135,9 +135,9 @@ public class CowPlugin : BaseUnityPlugin
         // frames, and they fill in completion order, not file order. With no matching files they
         // stay empty.
         foreach (string file in Directory.GetFiles(PluginDir, "moo*.ogg"))
-            StartCoroutine(LoadMoo(Path.GetFileName(file), Moos));
+            StartCoroutine(LoadSound(Path.GetFileName(file), Moos));
         foreach (string file in Directory.GetFiles(PluginDir, "cow_alt*.ogg"))
-            StartCoroutine(LoadMoo(Path.GetFileName(file), AltSounds));
+            StartCoroutine(LoadSound(Path.GetFileName(file), AltSounds));
 
         Log.LogInfo("Cow v" + Version + " loaded.");
     }
@@ -189,7 +189,7 @@ public class CowPlugin : BaseUnityPlugin
         Log.LogInfo(message);
     }
 
-    private IEnumerator LoadMoo(string file, List<AudioClip> into)
+    private IEnumerator LoadSound(string file, List<AudioClip> into)
     {
         string path = Path.Combine(PluginDir, file);
         if (!File.Exists(path))
